@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using TongueFaceLearn.LicenseIssuer;
 
 namespace TongueFaceLearn.LicenseIssuer
 {
