@@ -138,7 +138,7 @@ namespace TongueFaceLearn.LicenseIssuer
             var custLayout = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2 };
             custLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             custLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            _txtCustomer.MaxLength = 200;
+            _txtCustomer.MaxLength = Protocol.CustomerMaxLength;
             _txtCustomer.Dock = DockStyle.Fill;
             _txtNote.Multiline = true;
             _txtNote.Height = 46;
@@ -449,9 +449,9 @@ namespace TongueFaceLearn.LicenseIssuer
             // The name is trimmed before the length check, so whitespace alone counts as empty.
             // The 200 limit repeats the text box MaxLength.
             string customer = (_txtCustomer.Text ?? "").Trim();
-            if (customer.Length < 1 || customer.Length > 200)
+            if (customer.Length < 1 || customer.Length > Protocol.CustomerMaxLength)
             {
-                MessageBox(this, "客户名称长度必须在 1 至 " + 200 + " 字符之间。", "客户名称无效", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox(this, "客户名称长度必须在 1 至 " + Protocol.CustomerMaxLength + " 字符之间。", "客户名称无效", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             var st = KeyStore.GetStatus();
